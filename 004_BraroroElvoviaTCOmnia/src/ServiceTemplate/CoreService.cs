@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
 using Braroro.Elvovia.TC.Omnia.ServiceTemplate.Config;
 using Braroro.Elvovia.TC.Omnia.EventPathSolver.DataModel;
@@ -28,5 +29,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate
            StartTimer(config.Timer);
           return Task.CompletedTask;
         }
+
+        protected override void OnTimerElapsed(object? state) => Logger.Info(config.TimerElapsedMessage);
     }
 }

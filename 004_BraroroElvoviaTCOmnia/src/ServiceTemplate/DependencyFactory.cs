@@ -2,6 +2,8 @@ using Microsoft.Extensions.Caching.Memory;
 using Braroro.Elvovia.Libs.DependencyInjection;
 using Braroro.Elvovia.TC.Libs.Abstractions.Config;
 using Braroro.Elvovia.TC.Libs.Abstractions.Hosting;
+using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
+using Braroro.Elvovia.TC.Libs.DataLayer.Omnia;
 using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
 using Braroro.Elvovia.TC.Omnia.EventPathSolver.BusinessLogic;
 using Braroro.Elvovia.TC.Omnia.EventsSynchronization;
@@ -18,6 +20,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate
  // Chassis defaults come first so the registrations below build on them.
  this.UseMicroserviceDefaults();
  this.RegisterConfig<IServiceConfig, ServiceConfig>();
+ this.UseDataLayerOmnia();
 // Registers the event synchronizer agent that the controller reads live server events from.
 this.UseOmniaEventsSynchronization();
 
@@ -25,6 +28,7 @@ this.UseOmniaEventsSynchronization();
  this.RegisterType< IPathProvider, PathProvider>();
  // One cache instance is shared by every consumer for the life of the process.
  this.RegisterTypeAsSingleton<IMemoryCache, MemoryCache>(() => new MemoryCache(new MemoryCacheOptions()));
+ this.RegisterService<CoreService>();
  //controllers
  this.RegisterHostController<EventPathController>();
  }
