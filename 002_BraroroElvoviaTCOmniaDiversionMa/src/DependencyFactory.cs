@@ -3,6 +3,7 @@ using Braroro.Elvovia.TC.Libs.Abstractions.Config;
 using Braroro.Elvovia.TC.Libs.Abstractions.Hosting;
 using Braroro.Elvovia.TC.Libs.Abstractions.Mapping;
 using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
+using Braroro.Elvovia.TC.Libs.DataLayer.Omnia;
 using Braroro.Elvovia.TC.Libs.DataModels.Adapters.ServiceRequest.Mapping;
 using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
 using Braroro.Elvovia.TC.Lib.SpatialReference.SharpKml;
@@ -24,6 +25,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager
         {
             // adds default microservice dependencies
             this.UseMicroserviceDefaults();
+            this.UseDataLayerOmnia();
 
             // additional, specific dependencies    
 

@@ -304,7 +304,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
       msg = $"Bad request. {callingMethodName}(). {msg}";
       Logger.Warn(msg);
 
-      return Problem(msg, null);
+      return Problem(msg, null, 400);
     }
     /********************************************************************/
     private DiversionCollection GetDiversionCollection()

@@ -7,6 +7,7 @@ using Braroro.Elvovia.TC.Libs.DataLayer;
 using Braroro.Elvovia.TC.Libs.DataLayer.Omnia;
 using Braroro.Elvovia.TC.Libs.DataLayer.Omnia.MeasurementStationsMeasures;
 using Braroro.Elvovia.TC.Libs.MemoryStorage;
+using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
 using Braroro.Elvovia.TC.Libs.StatusMap;
 using Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Config;
 using Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Logic;
@@ -25,6 +26,8 @@ public sealed class DependencyFactory : DependencyFactoryBase<DependencyFactory>
 {
     protected override void OnInitialize()
     {
+        this.UseMicroserviceDefaults().UseDataLayerOmnia();
+
         /*ICaliforniaAIDConfig*/
         this.RegisterConfig<ICaliforniaAIDConfig, CaliforniaAIDConfig>();
         this.RegisterConfig<IEventTypeConfig, EventTypeConfig>();
@@ -49,6 +52,8 @@ public sealed class DependencyFactory : DependencyFactoryBase<DependencyFactory>
 
         /* IMemoryManager */
         RegisterType<IMemoryManager, MemoryManager>();
+
+        RegisterType<IEventTerminator, EventTerminator>();
 
         // Only this registration is a singleton; the caches and memory manager above are
         // registered with the plain RegisterType call.

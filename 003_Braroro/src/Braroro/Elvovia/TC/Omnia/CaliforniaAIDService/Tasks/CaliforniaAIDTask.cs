@@ -253,8 +253,8 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Tasks
                 };
 
                 // FirstOrDefault returns null when no entry is named "California", and reading
-                // Type then throws. The catch below turns that into a null result.
-                int eType = eventConfig.EventTypeConfig.FirstOrDefault(x => x.CaliforniaTypeName == "California").Type;
+                // EventType then throws. The catch below turns that into a null result.
+                int eType = eventConfig.EventTypeConfig.FirstOrDefault(x => x.CaliforniaTypeName == "California").EventType;
 
                 MapEventWithMistic(eventObj, eType);
 
@@ -328,8 +328,8 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Tasks
 
         private void MapEventWithMistic(OmniaServer.DataLayer.V5.Events.Event obj, int eventType)
         {
-            // The matching config entry is found by EventType, which is a different key from the
-            // CaliforniaTypeName lookup used to obtain eventType.
+            // The matching config entry is found by EventType, the key read from the "California"
+            // entry.
             var eventTypeConfig = eventConfig.EventTypeConfig.FirstOrDefault(x => x.EventType == eventType);
             if (eventTypeConfig != null)
             {
