@@ -1,8 +1,6 @@
 // Stand-in for Braroro.Elvovia.TC.Libs.DataModels.Diversion (diversion scenarios with their paths and arcs),
 // .DataModels.Controller (the command activations and supported commands of a controllable object) and the mapper
 // configuration contracts (Libs.Abstractions.Mapping, Libs.DataModels.Adapters.ServiceRequest.Mapping).
-// Written without nullable annotations, as the library is: no member is implicitly required in a request body.
-#nullable disable
 using System;
 using System.Collections.Generic;
 
