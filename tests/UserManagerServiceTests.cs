@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Libs.DataLayer.Device;
 using Braroro.Elvovia.TC.Libs.DataLayer.Users;
 using Braroro.Elvovia.TC.UserManagerService;
+using Braroro.Elvovia.TC.UserManagerService.DataModel;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -108,6 +109,21 @@ namespace Braroro.Elvovia.Tests
             Assert.Equal(new[] { 2 }, sent[3].Users);
             var statuses = service.Services.GetRequiredService<IDeviceAgent>().SelectTempDeviceAreaRequestList().ToDictionary(r => r.RequestId, r => r.RequestStatusId);
             Assert.Equal((3, 2), (statuses[ids[0]], statuses[ids[1]]));
+            Assert.Equal(5, new RequestCmd { RequestingUserId = 1, UserId = 5, Device = new List<RequestDevice>() }.GetRequestDeviceAreaFromCmd().UserId);
+        }
+
+        [Fact]
+        public async Task ARequestWhoseStatusHasNoConfiguredSituation_IsStoredWithoutANotification()
+        {
+            await using var service = await RunningService.StartAsync(
+                DependencyFactory.Instance, "--ServiceConfig:UserRequestStatusSituations:1:Status=Expired", "--ServiceConfig:DeviceRequestStatusSituations:0:Status=Expired");
+
+            Assert.True(await Post(service, "UserManagerService/RequestAssignRoles", Roles(1, 2)));
+            Assert.True(await Post(service, "DeviceManagerService/RequestAssignDevice", Devices(2)));
+
+            Assert.Empty(service.Messages(Topic));
+            Assert.Contains(service.Services.GetRequiredService<IUserAgent>().SelectUserTempRolesRequestList(), r => r.TargetUserId == 2 && r.RequestStatusId == 1);
+            Assert.Contains(service.Services.GetRequiredService<IDeviceAgent>().SelectTempDeviceAreaRequestList(), r => r.RequestingUserId == 2 && r.RequestStatusId == 1);
         }
 
         [Fact]

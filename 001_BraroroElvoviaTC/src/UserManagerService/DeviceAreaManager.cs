@@ -79,6 +79,11 @@ namespace Braroro.Elvovia.TC.UserManagerService
             if (requestRes.RequestId.HasValue)
             {
                 DeviceRequestStatusSituation deviceRequestStatusSituation = this.config.DeviceRequestStatusSituations.FirstOrDefault(x => x.Status == request.SituationsStatus);
+                if (deviceRequestStatusSituation == null)
+                {
+                    Logger.Warn("Api - No situation configured for status " + request.SituationsStatus);
+                    return requestRes.RequestId;
+                }
 
                 SituationMessage situationMessage = this.situationMessageFactory.BuildSituationMessage(deviceRequestStatusSituation.TypeCode, deviceRequestStatusSituation.SubTypeCode, requestRes, recipient);
 

@@ -64,9 +64,14 @@ namespace Braroro.Elvovia.TC.UserManagerService
             if (response.RequestId.HasValue)
             {
                 // Matches on SituationsStatus from the incoming request, not on the stored
-                // RequestStatusId. If no configured situation matches, situation is null and the
-                // next line throws NullReferenceException.
+                // RequestStatusId. If no configured situation matches, the stored request sends no
+                // notification.
                 var situation = config.UserRequestStatusSituations.FirstOrDefault(x => x.Status == request.SituationsStatus);
+                if (situation == null)
+                {
+                    Logger.Warn($"Api - No situation configured for status {request.SituationsStatus}");
+                    return true;
+                }
 
                 SituationMessage situationMessage = situationMessageFactory.BuildSituationMessage(situation.TypeCode, situation.SubTypeCode, response, recipient);
 

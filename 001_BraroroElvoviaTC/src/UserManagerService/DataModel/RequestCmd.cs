@@ -63,6 +63,7 @@ namespace Braroro.Elvovia.TC.UserManagerService.DataModel
             return new RequestTemporaryDeviceArea
             {
                 RequestingUserId = RequestingUserId,
+                UserId = UserId,
                 RequestTimestamp = RequestTimestamp,
                 ExpirationTime = ExpirationTime,
                 RequestStatusId = RequestStatusId,

@@ -142,11 +142,17 @@ namespace Braroro.Elvovia.TC.UserManagerService.Service
 
         /// <summary>
         /// Looks up the situation type for the new status in configuration; FirstOrDefault gives
-        /// null when no entry matches, and the next line then dereferences it.
+        /// null when no entry matches, and then no notification is sent.
         /// </summary>
         private void ProcessUserRequest(RequestTemporaryDeviceArea request)
         {
             var status = this.config.DeviceRequestStatusSituations.FirstOrDefault(x => x.Status == request.RequestStatusId);
+            if (status == null)
+            {
+                Logger.Warn("CheckDeviceAreaService - No situation configured for status " + request.RequestStatusId);
+                return;
+            }
+
             var message = this.situationMessageFactory.BuildSituationMessage(status.TypeCode, status.SubTypeCode, request);
             this.messageBroker.Send(this.config.MessageBrokerTopicSendSituation, new SituationCollection(new[] { message }));
             Logger.Debug("CheckDeviceAreaService - Send Notification - " + this.jsonSerializer.Serialize(message));

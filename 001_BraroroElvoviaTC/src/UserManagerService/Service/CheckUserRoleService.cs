@@ -138,9 +138,15 @@ namespace Braroro.Elvovia.TC.UserManagerService.Service
 
         private void ProcessUserRequest(RequestUserTemporaryRoles request, int? recipient)
         {
-            // FirstOrDefault gives null for a status that has no configured situation, and the
-            // next line dereferences it.
+            // FirstOrDefault gives null for a status that has no configured situation, which
+            // sends no notification.
             var status = this.config.UserRequestStatusSituations.FirstOrDefault(x => x.Status == request.RequestStatusId);
+            if (status == null)
+            {
+                Logger.Warn("CheckUserRoleService - No situation configured for status " + request.RequestStatusId);
+                return;
+            }
+
             var message = this.situationMessageFactory.BuildSituationMessage(status.TypeCode, status.SubTypeCode, request, recipient);
             this.messageBroker.Send(this.config.MessageBrokerTopicSendSituation, new SituationCollection(new[] { message }));
             Logger.Debug("CheckUserRoleService - Send Notification - " + this.jsonSerializer.Serialize(message));
