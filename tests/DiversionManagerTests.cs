@@ -96,6 +96,19 @@ namespace Braroro.Elvovia.Tests
         }
 
         [Fact]
+        public async Task ActiveDiversionsTheArchiveHasNotLoaded_AreSkippedByTheTimerAndByEvents()
+        {
+            await using var service = await RunningService.StartAsync(DependencyFactory.Instance, "--TaskArchive:Enabled=false", "--TaskActiveDiversions:Timer:Interval=0.1");
+            var path = new Path { ArcList = { new Arc { ArcExternalId = "GRA-E-031" } } };
+            Cache(service).AddOrUpdateDiversion(1, new Diversion { DiversionId = 1, Guid = G1, IsActive = true, EventCode = "9" });
+            Cache(service).AddOrUpdateDiversion(3, new Diversion { DiversionId = 3, Guid = "c8e1f2d3-5a6b-4c7d-8e9f-0a1b2c3d4e73", PathList = { path, path } });
+
+            Assert.True(await RunningService.Eventually(() => Cached(service, 3).IsActive && !Cached(service, 1).IsActive));
+
+            Assert.StartsWith("3_", (string)(await Situations(await Events(service, "{}"))).Single().Attribute("id"));
+        }
+
+        [Fact]
         public async Task CommandActivations_OpensAnEventOnTheFirstArc_AndEndsIt()
         {
             await using var service = await Start();
@@ -149,8 +162,7 @@ namespace Braroro.Elvovia.Tests
                 ($"api/Diversions/{G1}/CommandActivations", Command(null), $"Missing STATUS parameter in the request for Diversion: {G1}"),
                 ($"api/Diversions/{Guid.Empty}/CommandActivations", Command("true"), $"Missing Diversion scenario: {Guid.Empty}"),
                 ("api/Diversions/CommandActivations", Command("false", G1.ToUpperInvariant()), "Diversion scenario NOT Active: A1 northbound"),
-                // A STATUS that is not a boolean deactivates.
-                ($"api/Diversions/{G1}/CommandActivations", Command("yes"), "Diversion scenario NOT Active"),
+                ($"api/Diversions/{G2}/CommandActivations", Command("yes"), $"Invalid STATUS value yes for Diversion: {G2}"),
                 ($"api/Diversions/{G2}/CommandActivations", Command("true"), "already active: Ring road east tunnel. Event code:1"),
             };
 

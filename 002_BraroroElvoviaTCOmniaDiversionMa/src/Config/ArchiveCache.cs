@@ -25,7 +25,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Config
         return;
       }
 
-      dictDiversions.TryAdd(diversionId, diversion);
+      dictDiversions[diversionId] = diversion;
     }
 
     public void AddDiversionIfNotExist(int diversionId, Libs.DataModels.Diversion.Diversion diversion)
@@ -35,9 +35,9 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Config
     }
 
     /// <summary>
-    /// Throws KeyNotFoundException for an unknown id.
+    /// Returns null for an unknown id.
     /// </summary>
-    public Libs.DataModels.Diversion.Diversion GetDiversion(int diversionId) => dictDiversions[diversionId];
+    public Libs.DataModels.Diversion.Diversion GetDiversion(int diversionId) => dictDiversions.TryGetValue(diversionId, out var diversion) ? diversion : null;
 
     /// <summary>
     /// Matches the Guid case-insensitively. Returns null when nothing matches.

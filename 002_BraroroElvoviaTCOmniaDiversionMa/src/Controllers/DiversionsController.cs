@@ -126,10 +126,11 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
         }
 
         bool status;
-        // A STATUS value that bool.TryParse cannot read leaves status false, so anything other
-        // than "true" or "false" in any letter case deactivates the scenario instead of being
-        // rejected.
-        bool.TryParse(statusParameter.Value, out status);
+        // Only "true" or "false", in any letter case, is accepted.
+        if (!bool.TryParse(statusParameter.Value, out status))
+        {
+          return BadRequest($"Invalid STATUS value {statusParameter.Value} for Diversion: {commandActivation.GUID}");
+        }
 
 
         return status ? ActivateScenario(commandActivation) : DeactivateScenario(commandActivation);
@@ -307,19 +308,18 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
       return Problem(msg, null, 400);
     }
     /********************************************************************/
-    private DiversionCollection GetDiversionCollection()
+    private ActionResult<DiversionCollection> GetDiversionCollection()
     {
       var diversionCollection = new DiversionCollection();
       try
       {
-        // On failure, this method returns null instead of an empty collection, and the warning is
-        // logged.
+        // On failure, the warning is logged and a server-error problem is answered.
         diversionCollection.Items = archiveCache.GetAllDiversions().ToList();
       }
       catch (Exception ex)
       {
         Logger.Warn($"GetDiversionCollection(). Exception: {ex.Message}");
-        return null;
+        return Problem($"GetDiversionCollection(). Exception: {ex.Message}");
       }
 
       return diversionCollection;

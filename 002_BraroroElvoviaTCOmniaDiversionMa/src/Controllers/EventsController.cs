@@ -54,10 +54,9 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
       {
         var diversions = new List<Libs.DataModels.Diversion.Diversion>();
 
-        // GetDiversion(int) uses the dictionary indexer, so an unknown id throws
-        // KeyNotFoundException, which ends in 400.
+        // An unknown id throws KeyNotFoundException, which ends in 400.
         if (query != null && query.DiversionId.HasValue)
-          diversions.Add(archiveCache.GetDiversion(query.DiversionId.Value));
+          diversions.Add(archiveCache.GetDiversion(query.DiversionId.Value) ?? throw new KeyNotFoundException($"Unknown diversion: {query.DiversionId}"));
         else
         {
           var diversionInfos = diversionAgent.SelectActive().ToList();
@@ -71,9 +70,9 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
 
             var diversion = archiveCache.GetDiversion(diversionInfo.Guid);
 
-            // The first path becomes the main route and the rest become alternatives, so at least
-            // one alternative is required.
-            if (diversion.PathList == null || diversion.PathList.Count < 2)
+            // A diversion the archive has not loaded yet is left out. The first path becomes the
+            // main route and the rest become alternatives, so at least one alternative is required.
+            if (diversion == null || diversion.PathList == null || diversion.PathList.Count < 2)
               continue; // Diversions con meno di 2 path non vanno considerati
 
             // The activation date comes from the agent's info, not the cache, and drives the
