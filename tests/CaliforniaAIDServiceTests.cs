@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
+using Braroro.Elvovia.TC.Libs.StatusMap;
 using Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Config;
 using Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Data;
 using Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Logic;
@@ -16,6 +17,8 @@ using Braroro.Elvovia.TC.Omnia.OmniaServerGateway.Events.DataModel;
 using Microsoft.Extensions.DependencyInjection;
 using OmniaServer.DataLayer.V3.Events;
 using Xunit;
+using Asset = Braroro.Elvovia.TC.Libs.DataModels.Asset;
+using AssetType = Braroro.Elvovia.TC.Libs.DataModels.AssetType;
 using Event = OmniaServer.DataLayer.V5.Events.Event;
 
 namespace Braroro.Elvovia.Tests
@@ -70,6 +73,29 @@ namespace Braroro.Elvovia.Tests
             AddSamples(file, (102, 5, t1.AddSeconds(1)));
             await Task.Delay(800);
             Assert.Single(await agent.GetServerEvents());
+            File.Delete(file);
+        }
+
+        [Fact]
+        public async Task Task_AnEventItCannotPrepare_IsSentOnALaterDetectionOfTheSameSample()
+        {
+            var file = TempFile();
+            var t0 = DateTime.Now.AddSeconds(-30);
+            AddSamples(file, (101, 20, t0), (102, 18, t0));
+            await using var s = await RunningService.StartAsync(DependencyFactory.Instance, "--StubData:File=" + file, "--CaliforniaAID:Timer:Interval=0.2", "--EventConfig:EventTypeConfig:0:CaliforniaTypeName=Other");
+            var agent = s.Services.GetRequiredService<ISynchronizerAgent>();
+            await Task.Delay(1000);
+
+            // No event type entry named California: the detection sends nothing.
+            var t1 = DateTime.Now.AddSeconds(-5);
+            AddSamples(file, (101, 35, t1), (102, 10, t1));
+            await Task.Delay(1000);
+            Assert.Empty(await agent.GetServerEvents());
+
+            s.Services.GetRequiredService<IEventConfig>().EventTypeConfig[0].CaliforniaTypeName = "California";
+            AddSamples(file, (102, 5, t1.AddSeconds(1)));
+            Assert.True(await RunningService.Eventually(() => agent.GetServerEvents().Result.Count == 1));
+            Assert.Equal($"AID-101-{t1:yyyyMMddHHmmss}", (await agent.GetServerEvents()).Single().Uuid);
             File.Delete(file);
         }
 
@@ -141,6 +167,32 @@ namespace Braroro.Elvovia.Tests
             await terminator.TerminatePendingEventsAsync();
             Assert.Equal(4, agent.TerminateCalls);
             Assert.False(terminator.HasPendingTerminations || terminator.IsEventProcessed("AID-2"));
+
+            // Past the one-minute retry interval, a request given up stays given up.
+            await Task.Delay(TimeSpan.FromSeconds(61));
+            await terminator.TerminatePendingEventsAsync();
+            Assert.Equal(4, agent.TerminateCalls);
+            Assert.False(terminator.HasPendingTerminations);
+        }
+
+        [Fact]
+        public void DetectorsCache_LoadsAgainAfterAnEmptyStatusMap()
+        {
+            var statusMap = new GrowingStatusMap();
+            var cache = new DetectorsCache(statusMap, new DetectorsCacheConfig());
+            Assert.Empty(cache.GetAllMeasurementStations());
+
+            statusMap.Assets.Add(new Asset { Id = 101, Type = AssetType.MeasurementStation });
+            Assert.Equal(101, cache.GetMeasurementStationById(101)?.Id);
+        }
+
+        private sealed class GrowingStatusMap : IStatusMap, IAssetMap
+        {
+            public readonly List<Asset> Assets = new();
+
+            public IAssetMap Asset => this;
+
+            public IEnumerable<Asset> GetAll(AssetType type) => Assets.Where(a => a.Type == type).ToList();
         }
 
         private sealed class FlakyAgent : ISynchronizerAgent

@@ -226,6 +226,13 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Tasks
             // Prepare event object
             var measurementStation = detectorsCache.GetMeasurementStationById(measurementStationId);
             var omniaEvent = PrepareEvent(measurementStation, eventDescription, uniqueEventId);
+            if (omniaEvent == null)
+            {
+                // Nothing is sent, so a later detection on the same sample time may try again.
+                lastProcessedSampleTimestamps.TryRemove(measurementStationId, out _);
+                return;
+            }
+
             eventsCache.SetEvent(omniaEvent);
 
             Logger.Info($"🚀 Traffic Event Created: {uniqueEventId} | {eventDetails} | SampleTime: {sampleTime}");

@@ -25,7 +25,7 @@ public class DetectorsCache:IDetectorsCache
          /// First access triggers the load; because a failed or empty load is not stored, the next
          /// access tries again.
          /// </summary>
-         private Dictionary<int, Asset> MeasurementStations => measurementStations ?? (measurementStations = LoadMeasurementStations());
+         private Dictionary<int, Asset> MeasurementStations => measurementStations ?? LoadMeasurementStations();
 
         private readonly object lockObj = new();
 

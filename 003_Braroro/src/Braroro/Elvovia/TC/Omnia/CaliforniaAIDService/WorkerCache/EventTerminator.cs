@@ -68,9 +68,8 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.WorkerCache
                     await ProcessTermination(request);
                 }
 
-                // ProcessPendingTerminationsAsync calls back into TerminatePendingEventsAsync.
-                // That call finds the semaphore still held, logs a warning and returns, so
-                // anything it enqueues waits for the next outside call.
+                // ProcessPendingTerminationsAsync re-queues the timed-out requests and processes
+                // them in this same pass.
                 await ProcessPendingTerminationsAsync();
             }
             finally
@@ -164,9 +163,9 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.WorkerCache
             else
             {
                 Logger.Error($"Event {eventUid} exceeded max retries. Marked for manual intervention.");
-                // Only the count is removed. The event stays in pendingTerminations, and its count
-                // restarts from zero on a later lookup.
+                // The event leaves pendingTerminations with its count, so it is not retried again.
                 retryCounts.TryRemove(eventUid, out _);
+                pendingTerminations.TryRemove(eventUid, out _);
             }
         }
 
@@ -188,7 +187,10 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.WorkerCache
                 }
             }
 
-            await TerminatePendingEventsAsync();
+            while (terminationQueue.TryDequeue(out var request))
+            {
+                await ProcessTermination(request);
+            }
         }
     }
 }
