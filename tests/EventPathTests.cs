@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Omnia.EventPathSolver.DataModel;
@@ -76,6 +77,21 @@ namespace Braroro.Elvovia.Tests
 
             Assert.Equal(HttpStatusCode.BadRequest, await Status(s, $"v1/EventPath/{Guid.Empty}/measures"));
             Assert.Equal(HttpStatusCode.NotFound, await Status(s, $"v1/EventPath/{Guid.NewGuid()}/measures"));
+        }
+
+        [Fact]
+        public async Task Measures_TwoConfigsOnAPathWithTheSameKey_ShareOneEntry()
+        {
+            var file = Path.Combine(Path.GetTempPath(), $"eventpath-{Guid.NewGuid():N}.json");
+            var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "stubdata", "eventpath.json")));
+            root["PathEventConfigs"].AsArray().Add(new JsonObject { ["Guid"] = North, ["EventConfigId"] = 4 });
+            File.WriteAllText(file, root.ToJsonString());
+            await using var s = await Start("--StubData:File=" + file);
+
+            var north = await Measures(s, North);
+            Assert.Equal(3, north.Count);
+            Assert.Equal(("1", "9001"), (north["Accident_any_2_1"].Value, north["Accident_any_2_1"].Group));
+            File.Delete(file);
         }
 
         [Fact]

@@ -104,10 +104,9 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
 
             var eventConfigId = eventPathRepository.SelectEvtPathConfig().Where(x => x.Guid == guid).Select(x => x.EventConfigId);
             var eventConfig = eventPathRepository.SelectEvtConfig().Where(x => eventConfigId.Contains(x.EventConfigId));
-            // ToDictionary throws if two configs on this path build the same key, so the path's
-            // configs must be unique per key. Every key starts at "0" so unmatched kinds are still
-            // reported.
-            var keyedEventConfig = eventConfig.ToDictionary(
+            // Configs on this path that build the same key share one entry. Every key starts at
+            // "0" so unmatched kinds are still reported.
+            var keyedEventConfig = eventConfig.DistinctBy(d => $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}").ToDictionary(
     d => $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}",
     d =>
     {
