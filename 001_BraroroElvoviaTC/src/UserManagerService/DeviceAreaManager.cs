@@ -52,9 +52,7 @@ namespace Braroro.Elvovia.TC.UserManagerService
         {
             RequestTemporaryDeviceArea request = cmd.GetRequestDeviceAreaFromCmd();
 
-            int? requestId = null;
-
-            requestId = this.ProcessRequestAssign(request, requestId);
+            int? requestId = this.ProcessRequestAssign(request);
 
             return requestId.HasValue;
         }
@@ -63,9 +61,7 @@ namespace Braroro.Elvovia.TC.UserManagerService
         {
             RequestTemporaryDeviceArea request = cmd.GetRequestDeviceAreaFromCmd();
 
-            int? requestId = null;
-
-            requestId = this.ProcessRequestAssign(request, requestId);
+            int? requestId = this.ProcessRequestAssign(request);
 
             return requestId.HasValue;
         }

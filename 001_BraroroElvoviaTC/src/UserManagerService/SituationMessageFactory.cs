@@ -32,7 +32,7 @@ namespace Braroro.Elvovia.TC.UserManagerService
             // users. A missing user gives a null username in the parameters rather than an error.
             var users = userAgent.Select().Where(x => x.UserId == request.UserId || x.UserId == request.RequestingUserId).ToList();
             var usernames = new { TargetUsername = users.FirstOrDefault(x => x.UserId == request.UserId)?.Username, RequestingUsername = users.FirstOrDefault(x => x.UserId == request.RequestingUserId)?.Username };
-            var parameters = GetUserSituationParametersByStatus(request, usernames?.TargetUsername, usernames?.RequestingUsername, recipient);
+            var parameters = GetUserSituationParametersByStatus(request, usernames.TargetUsername, usernames.RequestingUsername, recipient);
 
             // Area ids come from the requested roles, with duplicates removed, so roles {area 4,
             // area 4, area 7} give [4, 7]. A null Roles list leaves AreasId null, not empty.

@@ -119,9 +119,6 @@ namespace Braroro.Elvovia.TC.UserManagerService.Service
                 responseCmd.RequestId = item.RequestId;
                 responseCmd.ResponseTimestamp = DateTime.Now;
                 responseCmd.RequestStatusId = TempRequestStatus.Expired;
-                // The target user is taken from the grouped row before the insert because the
-                // inserted record is built only from the command.
-                int? userId = item.UserId;
                 var request = this.userAgent.InsertRequestUserTemporaryRoles(responseCmd);
                 Logger.Debug("CheckUserRoleService - Insert expired request - " + this.jsonSerializer.Serialize(responseCmd));
                 if (request.RequestId.HasValue)
@@ -130,7 +127,7 @@ namespace Braroro.Elvovia.TC.UserManagerService.Service
                     // leaves the request for the next tick.
                     if (this.userAgent.DeleteUserTemporaryRoles(request.RequestId.Value))
                     {
-                        this.ProcessUserRequest(request, userId);
+                        this.ProcessUserRequest(request, item.UserId);
                     }
                 }
             }
