@@ -145,7 +145,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
     /// </summary>
     private ActionResult ActivateScenario(CommandActivation command)
     {
-      var eventCollecion = new ConcurrentBag<Event>();
+      var eventCollection = new ConcurrentBag<Event>();
 
       Diversion diversion = archiveCache.GetDiversion(command.GUID);
       if (diversion == null)
@@ -215,16 +215,15 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
 
 
           Logger.Debug("Opening event " + eventDataModel.Uuid);
-          eventCollecion.Add(eventDataModel);
-          if (eventCollecion.Any() == true)
+          eventCollection.Add(eventDataModel);
+          if (eventCollection.Any())
           {
             // Only one event is sent, so element 0 of the result is the only one read for its
             // event code.
-            eventCode = synchronizerAgent.AddOrUpdate(eventCollecion.ToArray())[0].NewEvent.EventCode;
+            eventCode = synchronizerAgent.AddOrUpdate(eventCollection.ToArray())[0].NewEvent.EventCode;
           }
         }
 
-        diversion.ScenarioExtId = diversion.ScenarioExtId;
         diversion.EventCode = eventCode;
         // The agent is given the diversion while EventCode still holds "NO-EVENT" when no event
         // was opened. The cached copy is blanked to "" only after SetActive returns.

@@ -94,7 +94,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
       }
     }
 
-    private D2LogicalModel BuildSituationPublication(IEnumerable<Libs.DataModels.Diversion.Diversion> extendedActiveDiversionInfos)
+    private D2LogicalModel BuildSituationPublication(IEnumerable<Libs.DataModels.Diversion.Diversion> diversions)
     {
       var d2LogicalModel = new D2LogicalModel();
       var currentUICulture = CultureInfo.CurrentUICulture;
@@ -120,7 +120,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
           country = country,
           nationalIdentifier = "DiversionManager"
         },
-        situation = BuildDiversionSituations(extendedActiveDiversionInfos).ToArray()
+        situation = BuildDiversionSituations(diversions).ToArray()
       };
 
       return d2LogicalModel;
@@ -177,7 +177,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
 
         foreach (var path in diversion.PathList.Skip(1))
         {
-          var itineraryByDestination = new ItineraryByIndexedLocations
+          var alternativeRoute = new ItineraryByIndexedLocations
           {
             locationContainedInItinerary = BuildPathItinerary(path),
             itineraryExtension = new _ExtensionType
@@ -189,7 +189,7 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
             }
           };
 
-          alternativeDiversionRoutes.Add(itineraryByDestination);
+          alternativeDiversionRoutes.Add(alternativeRoute);
         }
 
         reroutingManagement.alternativeRoute = alternativeDiversionRoutes.ToArray();
@@ -252,14 +252,14 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Controllers
     {
       var linear = new global::Braroro.Elvovia.TC.Libs.DataModels.Datex.V2_3.Linear();
 
-      var roadName = new LinearElement
+      var linearElement = new LinearElement
       {
         roadNumber = arc.ArcExternalId
       };
 
       var linearWithinLinearElement = new LinearWithinLinearElement
       {
-        linearElement = roadName,
+        linearElement = linearElement,
         directionRelativeOnLinearSection = LinearReferencingDirectionEnum.bothWays,
         directionRelativeOnLinearSectionSpecified = true
       };

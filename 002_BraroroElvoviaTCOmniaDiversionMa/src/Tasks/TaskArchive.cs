@@ -23,12 +23,12 @@ namespace Braroro.Elvovia.TC.Omnia.DiversionManager.Tasks
         /// <summary>
         /// Constructor.
         /// </summary>
-        /// <param name="_config">Parameters configuration</param>
+        /// <param name="config">Parameters configuration</param>
         /// <param name="diversionAgent"></param>
         /// <param name="archiveCache"></param>
-        public TaskArchive(ITaskArchiveConfig _config, IDiversionAgent diversionAgent, IArchiveCache archiveCache )
+        public TaskArchive(ITaskArchiveConfig config, IDiversionAgent diversionAgent, IArchiveCache archiveCache )
         {
-            this.config = _config ?? throw new ArgumentNullException(nameof(_config));
+            this.config = config ?? throw new ArgumentNullException(nameof(config));
             this.diversionAgent = diversionAgent ?? throw new ArgumentNullException(nameof(diversionAgent));
             this.archiveCache = archiveCache ?? throw new ArgumentNullException(nameof(archiveCache));
         }
