@@ -37,7 +37,7 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Tasks
         private readonly ICaliforniaAIDConfig config;
 
         public CaliforniaAIDTask(Logic.MeasurementStations measurementStations, IJsonSerializer serializer, ICaliforniaAIDConfig config, IEventConfig eventConfig, 
-            IEventsCache eventsCache, IDetectorsCache detectorsCache, IMeasurementStationsMeasuresAgent measurementAgent) : base()
+            IEventsCache eventsCache, IDetectorsCache detectorsCache, IMeasurementStationsMeasuresAgent measurementAgent)
         {
             this.measurementStations = measurementStations ?? throw new ArgumentNullException(nameof(measurementStations));
             this.serializer = serializer ?? throw new ArgumentNullException(nameof(serializer));
@@ -251,7 +251,7 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Tasks
 
                 // A null description becomes an empty string, so the Description field and the
                 // Details entry are never null.
-                string t = eventDetails ?? "";
+                string description = eventDetails ?? "";
 
                 eventObj.Parameters = new List<OmniaServer.DataLayer.V3.Events.Parameter>
                 {
@@ -261,14 +261,14 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Tasks
 
                 // FirstOrDefault returns null when no entry is named "California", and reading
                 // EventType then throws. The catch below turns that into a null result.
-                int eType = eventConfig.EventTypeConfig.FirstOrDefault(x => x.CaliforniaTypeName == "California").EventType;
+                int eventType = eventConfig.EventTypeConfig.FirstOrDefault(x => x.CaliforniaTypeName == "California").EventType;
 
-                MapEventWithMistic(eventObj, eType);
+                MapEventWithMistic(eventObj, eventType);
 
                 // Empty or whitespace-only configured user names fall back to "admin".
                 eventObj.CreatorUserName = !string.IsNullOrWhiteSpace(eventConfig.CreatorUser) ? eventConfig.CreatorUser : "admin";
                 eventObj.ValidatorUserName = !string.IsNullOrWhiteSpace(eventConfig.ValidatorUser) ? eventConfig.ValidatorUser : "admin";
-                eventObj.Description = t;
+                eventObj.Description = description;
                 eventObj.IsReadOnly = false;
                 // The lanes bitmask is a single '1', marking one lane.
                 eventObj.IncidentAttributes = new OmniaServer.DataLayer.V4.Events.Situation() { LanesBitmask = new string('1', 1) };
@@ -277,7 +277,7 @@ namespace Braroro.Elvovia.TC.Omnia.CaliforniaAIDService.Tasks
                 eventObj.Status = new OmniaServer.DataLayer.V4.Events.Status() { Id = GetEventStatus(true) };
                 eventObj.StartTime = new OmniaServer.DataLayer.V3.Events.StartTime { Value = Clock.Now.ToUniversalTime() };
                 eventObj.UpdateTime = new OmniaServer.DataLayer.V3.Events.UpdateTime { Value = Clock.Now.ToUniversalTime() };
-                eventObj.Details.Add(t);
+                eventObj.Details.Add(description);
                 eventObj.Source = new OmniaServer.DataLayer.V3.Events.Source()
                 {
                     Processor = !string.IsNullOrWhiteSpace(eventConfig.Source) ? eventConfig.Source : "California",
