@@ -11,10 +11,10 @@ namespace Braroro.Elvovia.TC.Omnia.EventPathSolver.DataModel
         /// <summary>
         /// Sets every field at once for callers that build a full record.
         /// </summary>
-        public Equipment(int subsystem, string gUID, string code, string description, string type, string model, string uri, string status, string lastUpdateTimeUTC)
+        public Equipment(int subsystem, string guid, string code, string description, string type, string model, string uri, string status, string lastUpdateTimeUTC)
         {
             Subsystem = subsystem;
-            GUID = gUID;
+            GUID = guid;
             Code = code;
             Description = description;
             Type = type;

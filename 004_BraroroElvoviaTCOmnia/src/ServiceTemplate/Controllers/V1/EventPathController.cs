@@ -31,7 +31,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
         [HttpGet]
         [Route("v1/[controller]/supportedmeasures")]
         [Consumes("application/json")]
-        [ProducesResponseType(typeof(List<SupportedMeasure>), (int)200)]
+        [ProducesResponseType(typeof(List<SupportedMeasure>), 200)]
         [EnableCors("allowAny")]
         public ActionResult<List<SupportedMeasure>> GetSupportedMeasurements()
         {
@@ -50,7 +50,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
         [HttpGet]
         [Route("v1/[controller]")]
         [Consumes("application/json")]
-        [ProducesResponseType(typeof(List<Equipment>), (int)200)]
+        [ProducesResponseType(typeof(List<Equipment>), 200)]
         [EnableCors("allowAny")]
         public ActionResult<List<Equipment>> GetData(string token)
         {
@@ -59,7 +59,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
             var pathGuids = eventPathRepository.SelectEvtPathConfig().Select(x => x.Guid.ToString()).Distinct().ToList();
             var equipments = pathProvider.GetPaths().Where(x => pathGuids.Contains(x.Uid)).Select(x => new Equipment()
             {
-                GUID = x.Uid.ToString(),
+                GUID = x.Uid,
                 Description = x.Description
             }).ToList();
 
@@ -69,7 +69,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
         [HttpGet]
         [Route("v1/[controller]/{guid}")]
         [Consumes("application/json")]
-        [ProducesResponseType(typeof(List<Equipment>), (int)200)]
+        [ProducesResponseType(typeof(List<Equipment>), 200)]
         [EnableCors("allowAny")]
         public ActionResult<List<Equipment>> GetData(Guid guid, string token)
         {
@@ -82,7 +82,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
 
             var equipments = pathProvider.GetPaths().Where(x => x.Uid == guid.ToString()).Select(x => new Equipment()
             {
-                GUID = x.Uid.ToString(),
+                GUID = x.Uid,
                 Description = x.Description
             }).ToList();
 
@@ -93,7 +93,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
         [HttpGet]
         [Route("v1/[controller]/{guid}/measures")]
         [Consumes("application/json")]
-        [ProducesResponseType(typeof(EventPathMeasure), (int)200)]
+        [ProducesResponseType(typeof(EventPathMeasure), 200)]
         [EnableCors("allowAny")]
         public ActionResult<EventPathMeasure> GetEventPathMeasurement(Guid guid, string token, DateTime fromDate, DateTime toDate)
         {
@@ -102,32 +102,32 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
                 return BadRequest("Invalid GUID.");
             }
 
-            var eventConfigId = eventPathRepository.SelectEvtPathConfig().Where(x => x.Guid == guid).Select(x => x.EventConfigId);
-            var eventConfig = eventPathRepository.SelectEvtConfig().Where(x => eventConfigId.Contains(x.EventConfigId));
+            var eventConfigIds = eventPathRepository.SelectEvtPathConfig().Where(x => x.Guid == guid).Select(x => x.EventConfigId);
+            var eventConfig = eventPathRepository.SelectEvtConfig().Where(x => eventConfigIds.Contains(x.EventConfigId));
             // Configs on this path that build the same key share one entry. Every key starts at
             // "0" so unmatched kinds are still reported.
             var keyedEventConfig = eventConfig.DistinctBy(d => $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}").ToDictionary(
     d => $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}",
     d =>
     {
-        var dc = new Datum();
-        dc.Key = $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}";
-        dc.Value = "0";
-        return dc;
+        var datum = new Datum();
+        datum.Key = $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}";
+        datum.Value = "0";
+        return datum;
     }
 );
 
 
             // Config is the deferred config query, so it is evaluated again on each pass of the
             // loop below.
-            var getIdArc = pathProvider.GetPathWithArcs().Where(x => x.Guid == guid).Select(x => new
+            var pathWithArcs = pathProvider.GetPathWithArcs().Where(x => x.Guid == guid).Select(x => new
             {
                 Guid = x.Guid,
                 IdArcs = x.PathArcs.Select(a => a.IdArc).ToList(),
                 Config = eventConfig
             }).FirstOrDefault();
 
-            if (getIdArc == null)
+            if (pathWithArcs == null)
             {
                 return NotFound("Path not found.");
             }
@@ -148,9 +148,9 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
             foreach (var item in events)
             {
                 // Path arc ids are matched against the event's arc ids as strings.
-                if (getIdArc.IdArcs.Any(a => item.IdArcs.Contains(a.ToString())))
+                if (pathWithArcs.IdArcs.Any(a => item.IdArcs.Contains(a.ToString())))
                 {
-                    foreach (var config in getIdArc.Config)
+                    foreach (var config in pathWithArcs.Config)
                     {
                         // Type must match exactly (ignoring case); subtype, impact and severity
                         // also accept the config value "any".
@@ -185,8 +185,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
     }
 };
 
-            var measure = measures;
-            return Ok(new EventPathMeasure() { Measures = measure });
+            return Ok(new EventPathMeasure() { Measures = measures });
         }
 
         /// <summary>
