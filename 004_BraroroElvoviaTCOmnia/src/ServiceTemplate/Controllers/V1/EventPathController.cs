@@ -38,7 +38,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
             // Duplicate configs collapse through the HashSet, so each type_subtype_severity_impact
             // key appears once; e.g. type Accident, subtype any, severity 2, impact 1 gives
             // "Accident_any_2_1".
-            var supportedMeasures = new HashSet<string>(eventPathRepository.SelectEvtConfig().Select(e => $"{e.EVTTYPE}_{e.EVT_SUBTYPE}_{e.SEVERITY}_{e.IMPACT}")).Select(item => new SupportedMeasure()
+            var supportedMeasures = new HashSet<string>(eventPathRepository.SelectEvtConfig().Select(MeasureKey)).Select(item => new SupportedMeasure()
             {
                 MeasureType = item,
                 UnitOfMeasure = "Number"
@@ -106,12 +106,12 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
             var eventConfig = eventPathRepository.SelectEvtConfig().Where(x => eventConfigIds.Contains(x.EventConfigId));
             // Configs on this path that build the same key share one entry. Every key starts at
             // "0" so unmatched kinds are still reported.
-            var keyedEventConfig = eventConfig.DistinctBy(d => $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}").ToDictionary(
-    d => $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}",
+            var keyedEventConfig = eventConfig.DistinctBy(MeasureKey).ToDictionary(
+    MeasureKey,
     d =>
     {
         var datum = new Datum();
-        datum.Key = $"{d.EVTTYPE}_{d.EVT_SUBTYPE}_{d.SEVERITY}_{d.IMPACT}";
+        datum.Key = MeasureKey(d);
         datum.Value = "0";
         return datum;
     }
@@ -164,7 +164,7 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
 
                         if (conditions.All(c => c.Invoke()))
                         {
-                            var key = $"{config.EVTTYPE}_{config.EVT_SUBTYPE}_{config.SEVERITY}_{config.IMPACT}";
+                            var key = MeasureKey(config);
                             // When several events match one key, the last event processed sets
                             // Group; Value stays "1" whatever the count.
                             keyedEventConfig[key].Group = item.EventCode;
@@ -187,6 +187,11 @@ namespace Braroro.Elvovia.TC.Omnia.ServiceTemplate.Controllers.V1
 
             return Ok(new EventPathMeasure() { Measures = measures });
         }
+
+        /// <summary>
+        /// The type_subtype_severity_impact key of an event configuration, e.g. "Accident_any_2_1".
+        /// </summary>
+        private static string MeasureKey(EvtConfig config) => $"{config.EVTTYPE}_{config.EVT_SUBTYPE}_{config.SEVERITY}_{config.IMPACT}";
 
         /// <summary>
         /// path_config must not be null, or Equals throws.
